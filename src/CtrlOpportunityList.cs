@@ -19,7 +19,6 @@ using PELDEBEX.Client.DragDrop;
 using PELDEBEX.Client.Framework;
 using PELDEBEX.Client.Framework.Attributes;
 using PELDEBEX.Client.Framework.Background.EventArgs;
-using PELDEBEX.Client.Framework.Background.Types;
 using PELDEBEX.Client.Framework.BaseWorker;
 using PELDEBEX.Client.Framework.Business;
 using PELDEBEX.Client.Framework.Calendar.Action.DragItems;
@@ -41,7 +40,6 @@ using PELDEBEX.Library.FormLibrary;
 using PELDEBEX.ServerCluster.Common;
 using PELDEBEX.ServerCluster.Entity;
 using PELDEBEX.ServerCluster.Opportunity;
-using PELDEBEX.ServerCluster.Project;
 using PELDEBEX.ServerCluster.Task;
 
 #endregion
@@ -79,6 +77,26 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
 
     #region Constructor
 
+    public CtrlOpportunityList()
+      : this(ServerProvider.Server.OpportunityDB, ControlIconList.Opportunity,
+             "Opportunity.Editor.Modules.OpportunityEditor", "Opportunity.Module.LogPanel",
+             "Opportunity.Module.ListPanel", "Opportunity.Module.PreviewPanel")
+    {
+      opportunityTypes = ServerProvider.Server.OpportunityPropertyDB.LoadAll();
+      currencyTyped = ServerProvider.Server.CurrencyDB.LoadAll();
+      // The level menu shows once a contact is chosen.
+      BarEntityLevel = AddBarItem(new BarSubItem { Visibility = BarItemVisibility.Never }, AccessRight.Read, null);
+      BarAnyLevel = AddBarItem(new BarCheckItem { Caption = LanguageService.GetString("Opportunity.AnyLevel"), ImageIndex = ControlIconList.AnyLevel },
+                               AccessRight.Read, RegisterAnyLevelClicked, BarEntityLevel);
+      BarAnyLevelOrNonSys = AddBarItem(new BarCheckItem { Caption = LanguageService.GetString("Opportunity.AnyLevelOrNonSys"), ImageIndex = ControlIconList.AnyLevelOrNonSys },
+                                       AccessRight.Read, RegisterAnyLevelOrNonSysClicked, BarEntityLevel);
+      PreviewButton = AddBarItem(new BarButtonItem(true) { Caption = LanguageService.GetString("Common.Preview"), Down = GetItemListConfig().ShowPreview },
+                                 AccessRight.Read, (item, right) => OnPreviewClicked());
+      RegisterHandlers();
+      InitDrop();
+      Preview();
+    }
+
     protected CtrlOpportunityList(IBaseDB<ServerCluster.Opportunity.Opportunity> database,
                                   int iconIndex, string viewModule, string logModule,
                                   string listModule, string previewModule)
@@ -87,6 +105,10 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
     {
       _entityLevel = EntityLevel.AnyLevel;
       components = null;
+      InitializeComponent();
+      InitControls();
+      AddBarItem(new BarButtonItem { Caption = LanguageService.GetString("Common.Assign") }, AccessRight.Modify, (item, right) => OnAssign());
+      AddBarItem(new BarButtonItem { Caption = LanguageService.GetString("Common.Paste") }, AccessRight.Read, (item, right) => OnPaste());
     }
 
     #endregion Constructor
@@ -347,7 +369,7 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
 
       var eventArgs = new List<RequestInfo>();
       eventArgs.Add(new RequestInfo(m_lvwList, RequestType.GetAddRelatedItem, ItemType, itemArgs.Item.ItemId, null, itemArgs));
-      Actions.PerformAction("RequestEvent", "RequestBackgroundWorker",
+      Actions.PerformAction(ActionModule.Module, ActionKey.Created,
                             typeof(ServerCluster.Opportunity.Opportunity).Name + "ListPanelItemCreated",
                             new RequestEventArgs(eventArgs));
 

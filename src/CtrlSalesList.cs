@@ -1,7 +1,6 @@
 namespace PELDEBEX.Client.Opportunity.ListPanel
 {
     using DevExpress.Utils;
-    using DevExpress.Utils.Drawing;
     using DevExpress.XtraBars;
     using DevExpress.XtraEditors.Controls;
     using DevExpress.XtraEditors.Repository;
@@ -22,26 +21,18 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
     using PELDEBEX.Client.Framework;
     using PELDEBEX.Client.Framework.Attributes;
     using PELDEBEX.Client.Framework.Background.EventArgs;
-    using PELDEBEX.Client.Framework.Background.Types;
     using PELDEBEX.Client.Framework.BaseWorker;
     using PELDEBEX.Client.Framework.Business;
-    using PELDEBEX.Client.Framework.Business.EventArgs;
     using PELDEBEX.Client.Framework.Default.EventArgs;
     using PELDEBEX.Client.Framework.Generic;
     using PELDEBEX.Client.Framework.Main.BusinessPanel;
     using PELDEBEX.Client.Framework.Main.BusinessPanel.EventArgs;
-    using PELDEBEX.Client.Framework.Main.ModulePanel;
-    using PELDEBEX.Client.Framework.Main.SettingPanel.EventArgs;
-    using PELDEBEX.Client.Framework.Main.SettingPanel.VersionSetting.EventArgs;
-    using PELDEBEX.Client.Access.Cache.Shared;
+    using static PELDEBEX.Client.Access.Cache.Shared;
     using PELDEBEX.Client.Access.Proxy;
-    using PELDEBEX.Client.Access.Reference;
     using PELDEBEX.Client.Config;
-    using PELDEBEX.Client.Global;
     using PELDEBEX.Library.BasePanels;
     using PELDEBEX.Library.BaseTreeList;
     using PELDEBEX.Library.FormLibrary; 
-    using PELDEBEX.Client.Opportunity.OpportunityPanel;
     using PELDEBEX.ServerCluster.Common;
     using PELDEBEX.ServerCluster.Entity;
     using PELDEBEX.ServerCluster.Opportunity;
@@ -58,6 +49,26 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
         [DebuggerBrowsable(DebuggerBrowsableState.Never)] private BarCheckItem allUsersLevelItem;
 
         private bool isListLoaded;
+
+        public CtrlSalesList()
+            : base(ServerProvider.Server.OpportunityDB, ControlIconList.Sales, "Opportunity.Editor.Modules.OpportunityEditor",
+                   "Opportunity.Module.SalesLogPanel", "Lead.Module.ListPanel", "Opportunity.Module.SalesPreviewPanel")
+        {
+            InitializeComponent();
+            opportunityProperties = ServerProvider.Server.OpportunityPropertyDB.LoadAll();
+            currencies = ServerProvider.Server.CurrencyDB.LoadAll();
+            // The level menu shows once a company is chosen.
+            SetLevelSubItem(AddBarItem(new BarSubItem { Visibility = BarItemVisibility.Never }, AccessRight.Read, null));
+            SetSelfLevelItem(AddBarItem(new BarCheckItem { Caption = LanguageService.GetString("SelfLevelCaption"), ImageIndex = ControlIconList.Self },
+                                        AccessRight.Read, OnSelfLevelClick, GetLevelSubItem()));
+            SetAllUsersLevelItem(AddBarItem(new BarCheckItem { Caption = LanguageService.GetString("AllUsersLevelCaption"), ImageIndex = ControlIconList.AllUsers },
+                                            AccessRight.Read, OnAllUsersLevelClick, GetLevelSubItem()));
+            PreviewButton = AddBarItem(new BarButtonItem(true) { Caption = LanguageService.GetString("PreviewCaption"), Down = GetItemListConfig().ShowPreview },
+                                       AccessRight.Read, (item, right) => TogglePreview());
+            RegisterHandlers();
+            InitDrop();
+            Preview();
+        }
 
         protected override ItemType ItemType { 
             get

@@ -5,7 +5,8 @@ using PELDEBEX.Client.Access.Cache;
 using PELDEBEX.Client.Access.Proxy;
 using PELDEBEX.Client.Framework.Business;
 using PELDEBEX.Client.Framework.Generic;
-using Library.BasePanels.Components;
+using PELDEBEX.Library.BasePanels;
+using PELDEBEX.Library.BasePanels.Components;
 using PELDEBEX.Library.BaseTreeList;
 using PELDEBEX.ServerCluster.Common;
 using PELDEBEX.ServerCluster.Opportunity;
@@ -15,11 +16,17 @@ namespace PELDEBEX.Client.Opportunity.ListPanel {
         public EntityBase Entity { get; set; }
         public EntityBase ParentEntity { get; set; }
 
-        public OpportunityLoadWorker(ITreeListHost<NewEventArgs<PELDEBEX.ServerCluster.Opportunity.Opportunity>> host, EntityBase entity, EntityBase parentEntity)
+        public OpportunityLoadWorker(ITreeListHost<NewEventArgs<PELDEBEX.ServerCluster.Opportunity.Opportunity>> host, EntityBase entity = null, EntityBase parentEntity = null)
             : base(host, ServerProvider.Server.OpportunityDB, ItemType.Opportunity)
         {
             this.Entity = entity;
             this.ParentEntity = parentEntity;
+        }
+
+        public override void SetParam(QueryParam param) {
+            base.SetParam(param);
+            this.Entity = param.Entity;
+            this.ParentEntity = param.ParentEntity;
         }
 
         protected override IList<NewEventArgs<PELDEBEX.ServerCluster.Opportunity.Opportunity>> LoadDB(DateTime fromTimestamp)

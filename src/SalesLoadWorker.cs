@@ -2,19 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using PELDEBEX.Client.Access.Cache;
-using PELDEBEX.Client.Access.Interface;
 using PELDEBEX.Client.Access.Proxy;
 using PELDEBEX.Client.Framework.Business;
 using PELDEBEX.Client.Framework.Generic;
-using PELDEBEX.Client.License.Cache;
-using PELDEBEX.Client.License.Interface;
-using Library.BasePanels;
-using Library.BasePanels.Components;
+using PELDEBEX.Library.BasePanels;
+using PELDEBEX.Library.BasePanels.Components;
 using PELDEBEX.Library.BaseTreeList;
-using PELDEBEX.Client.Task.Cache;
-using PELDEBEX.Client.Task.Interface;
 using PELDEBEX.ServerCluster.Common;
-using PELDEBEX.ServerCluster.Contact;
 using PELDEBEX.ServerCluster.Task;
 using PELDEBEX.ServerCluster.Opportunity;
 
@@ -29,11 +23,18 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
         public EntityBase Entity { get; set; }
         public EntityBase ParentEntity { get; set; }
 
-        public SalesLoadWorker(ITreeListHost<NewEventArgs<global::PELDEBEX.ServerCluster.Opportunity.Opportunity>> host, EntityBase entity, EntityBase parentEntity)
+        public SalesLoadWorker(ITreeListHost<NewEventArgs<global::PELDEBEX.ServerCluster.Opportunity.Opportunity>> host, EntityBase entity = null, EntityBase parentEntity = null)
             : base(host, ServerProvider.Server.OpportunityDB, ItemType.Sales)
         {
             Entity = entity;
             ParentEntity = parentEntity;
+        }
+
+        public override void SetParam(QueryParam param)
+        {
+            base.SetParam(param);
+            Entity = param.Entity;
+            ParentEntity = param.ParentEntity;
         }
 
         protected override IList<NewEventArgs<global::PELDEBEX.ServerCluster.Opportunity.Opportunity>> LoadDB(DateTime fromTimestamp)

@@ -11,14 +11,12 @@ using DevExpress.Utils;
 using DevExpress.XtraBars;
 using DevExpress.XtraEditors.Controls;
 using DevExpress.XtraEditors.Repository;
-using DevExpress.XtraEditors.ViewInfo;
 using PELDEBEX.Client.Access.Cache;
 using PELDEBEX.Client.Access.Proxy;
 using PELDEBEX.Client.DragDrop;
 using PELDEBEX.Client.Framework;
 using PELDEBEX.Client.Framework.Attributes;
 using PELDEBEX.Client.Framework.Background.EventArgs;
-using PELDEBEX.Client.Framework.Background.Types;
 using PELDEBEX.Client.Framework.Business;
 using PELDEBEX.Client.Framework.Calendar.Action.DragItems;
 using PELDEBEX.Client.Framework.Calendar.Action.EventArgs;
@@ -34,11 +32,10 @@ using PELDEBEX.Client.Icon;
 using PELDEBEX.Client.Language;
 using PELDEBEX.ServerCluster.Common;
 using PELDEBEX.ServerCluster.Opportunity;
-using Opportunity.LogPanel;
+using PELDEBEX.Client.Opportunity.LogPanel;
 using PELDEBEX.Library.FormLibrary;
-using Library.BasePanels;
+using PELDEBEX.Library.BasePanels;
 using DevExpress.XtraTreeList.Columns;
-using DevExpress.Data;
 
 #endregion
 
@@ -249,7 +246,7 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
             if (destItem == null) return;
 
             var param = new TreeListParam(destItem);
-            Facade.doDropAction(this, param);
+            Facade.DoDropAction(this, param);
         }
 
         protected override EventArgs OnItemCreated(string key, object sender, EventArgs e)
@@ -359,7 +356,7 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
             var users = Shared.UserDB.ReadAll()
                               .Select(x => new Tuple<string, Guid>(x.Name, x.Id)).ToArray();
 
-            using (var selector = new frmChooseUsers(users))
+            using (var selector = new FrmChooseUser(users))
             {
                 // The dialog is preselected with the assignees of the first selected opportunity
                 // only; on OK the chosen set replaces the assignees of every selected opportunity.
@@ -624,37 +621,37 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
         /// </summary>
         protected virtual void InitDrop()
         {
-            Facade.addSupportedDrop(this, typeof(NewEmailEventArgs), 10, "email", "emails",
+            Facade.AddSupportedDrop(this, typeof(NewEmailEventArgs), 10, "email", "emails",
                             DropEffect, DropEmail);
 
-            Facade.addSupportedDrop(this, typeof(EmailDragItem), 10, "email", "emails",
+            Facade.AddSupportedDrop(this, typeof(EmailDragItem), 10, "email", "emails",
                             DropEffect, DropEmail);
 
-            Facade.addSupportedDrop(this, typeof(NewCalendarEventArgs), 10, "calendar", "calendar",
+            Facade.AddSupportedDrop(this, typeof(NewCalendarEventArgs), 10, "calendar", "calendar",
                             DropEffect, DropCalendar);
 
-            Facade.addSupportedDrop(this, typeof(CalendarDragItem), 10, "calendar", "calendar",
+            Facade.AddSupportedDrop(this, typeof(CalendarDragItem), 10, "calendar", "calendar",
                             DropEffect, DropCalendar);
 
-            Facade.addSupportedDrop(this, typeof(PELDEBEX.Client.Framework.Note.Action.EventArgs.NewNoteEventArgs), 10, "note", "notes",
+            Facade.AddSupportedDrop(this, typeof(PELDEBEX.Client.Framework.Note.Action.EventArgs.NewNoteEventArgs), 10, "note", "notes",
                             DropEffect, DropNote);
 
-            Facade.addSupportedDrop(this, typeof(PELDEBEX.Client.Framework.Note.Action.DragItems.NoteDragItem), 10, "note", "notes",
+            Facade.AddSupportedDrop(this, typeof(PELDEBEX.Client.Framework.Note.Action.DragItems.NoteDragItem), 10, "note", "notes",
                             DropEffect, DropNote);
 
-            Facade.addSupportedDrop(this, typeof(TaskDragItem), 10, "note", "notes",
+            Facade.AddSupportedDrop(this, typeof(TaskDragItem), 10, "note", "notes",
                             DropEffect, DropTask);
         }
 
         /// <summary>
         /// This returns None for every drop type.
         /// </summary>
-        private DragDropEffects DropEffect(object obj, IBaseParam param)
+        private DragDropEffects DropEffect(object obj, IDragParam param)
         {
             return DragDropEffects.None;
         }
 
-        private void DropEmail(object data, IBaseParam param)
+        private void DropEmail(object data, IDragParam param)
         {
             // A direct cast throws on a different parameter type rather than yielding null; the
             // null check only covers a null param.
@@ -671,7 +668,7 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
             Actions.PerformAction(ModuleInfo.Name, "Opportunity.ListPanel.SupportedKeys.LinkEmailItem", this, new LinkEventArgs<ServerCluster.Opportunity.Opportunity, NewEmailEventArgs>(oppData.Item, LinkedItemType.Opportunity, emailDragItem, LinkedItemType.Email));
         }
 
-        private void DropCalendar(object data, IBaseParam param)
+        private void DropCalendar(object data, IDragParam param)
         {
             var realParam = (TreeListParam)param;
             if (realParam == null || realParam.DestItem == null) return;
@@ -685,7 +682,7 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
             Actions.PerformAction(ModuleInfo.Name, "Opportunity.ListPanel.SupportedKeys.LinkCalendarItem", this, new LinkEventArgs<ServerCluster.Opportunity.Opportunity, NewCalendarEventArgs>(oppData.Item, LinkedItemType.Opportunity, eventDragItem, LinkedItemType.Event));
         }
 
-        private void DropNote(object data, IBaseParam param)
+        private void DropNote(object data, IDragParam param)
         {
             var realParam = (TreeListParam)param;
             if (realParam == null || realParam.DestItem == null) return;
@@ -699,7 +696,7 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
             Actions.PerformAction(ModuleInfo.Name, "Opportunity.ListPanel.SupportedKeys.LinkNoteItem", this, new LinkEventArgs<ServerCluster.Opportunity.Opportunity, PELDEBEX.Client.Framework.Note.Action.EventArgs.NewNoteEventArgs>(oppData.Item, LinkedItemType.Opportunity, noteDragItem, LinkedItemType.Note));
         }
 
-        private void DropTask(object data, IBaseParam param)
+        private void DropTask(object data, IDragParam param)
         {
             var realParam = (TreeListParam)param;
             if (realParam == null || realParam.DestItem == null) return;

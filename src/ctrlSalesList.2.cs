@@ -15,10 +15,10 @@ using System.Drawing;
 using PELDEBEX.Client.Icon;
 using System.Windows.Forms;
 using DevExpress.XtraTreeList.Columns;
-using PELDEBEX.Client.Access.Cache.Shared;
-using Opportunity.LogPanel;
+using static PELDEBEX.Client.Access.Cache.Shared;
+using PELDEBEX.Client.Opportunity.LogPanel;
 using DevExpress.XtraEditors.Repository;
-using Library.BasePanels;
+using PELDEBEX.Library.BasePanels;
 using PELDEBEX.Library.BaseTreeList;
 using PELDEBEX.Client.Framework.Default.EventArgs;
 using PELDEBEX.Client.Framework.BaseWorker;
@@ -461,7 +461,7 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
         /// add duplicate handlers. Entity and ParentEntity are set again on every call from the
         /// last request.
         /// </summary>
-        protected override global::Library.BasePanels.LoadWorker<PELDEBEX.ServerCluster.Opportunity.Opportunity> GetLoadWorker()
+        protected override PELDEBEX.Library.BasePanels.LoadWorker<PELDEBEX.ServerCluster.Opportunity.Opportunity> GetLoadWorker()
         {
             if (m_queryWorker == null)
             {

@@ -1,0 +1,9 @@
+using PELDEBEX.ServerCluster.Entity;
+
+namespace PELDEBEX.Client.Framework.Business
+{
+  public class ContactItem : EntityItem
+  {
+    public ContactItem(EntityRecord record) : base(record) { }
+  }
+}

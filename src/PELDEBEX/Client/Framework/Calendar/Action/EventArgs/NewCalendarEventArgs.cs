@@ -1,0 +1,10 @@
+using System;
+using PELDEBEX.Client.Framework.Generic;
+
+namespace PELDEBEX.Client.Framework.Calendar.Action.EventArgs
+{
+  public class NewCalendarEventArgs : ItemEventArgs
+  {
+    public NewCalendarEventArgs(Guid itemId, Guid ownerId) : base(itemId, ownerId) { }
+  }
+}

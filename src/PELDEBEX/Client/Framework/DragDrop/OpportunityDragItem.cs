@@ -1,0 +1,9 @@
+using PELDEBEX.Client.Framework.Generic;
+
+namespace PELDEBEX.Client.Framework.DragDrop
+{
+  public class OpportunityDragItem : DragItem
+  {
+    public OpportunityDragItem(string module, NewEventArgs<ServerCluster.Opportunity.Opportunity>[] items) : base(module, items) { }
+  }
+}

@@ -1,0 +1,10 @@
+using System;
+using PELDEBEX.Client.Framework.Generic;
+
+namespace PELDEBEX.Client.Framework.Email.Action.EventArgs
+{
+  public class NewEmailEventArgs : ItemEventArgs
+  {
+    public NewEmailEventArgs(Guid itemId, Guid ownerId) : base(itemId, ownerId) { }
+  }
+}

@@ -1,0 +1,8 @@
+// Stand-in for the server's task type (not the real server): tasks reach the client only as the
+// items of drag items and link actions.
+namespace PELDEBEX.ServerCluster.Task
+{
+  public class Task : Common.ObjectBase<Task>
+  {
+  }
+}

@@ -121,12 +121,22 @@ namespace PELDEBEX.Client.Tests
       Application.DoEvents();
     }
 
-    /// <summary>A toolbar command or level menu entry of the panel, by its text.</summary>
+    /// <summary>A toolbar command of the panel, by its text.</summary>
     public static ToolStripItem Command(Control panel, string text)
     {
-      IEnumerable<ToolStripItem> items = Descendants(panel).OfType<ToolStrip>().Single().Items.Cast<ToolStripItem>();
-      items = items.Concat(items.OfType<ToolStripDropDownButton>().SelectMany(b => b.DropDownItems.Cast<ToolStripItem>()));
-      return items.First(i => i.Text == text && i.Visible);
+      return Descendants(panel).OfType<ToolStrip>().Single().Items.Cast<ToolStripItem>().Single(i => i.Text == text);
+    }
+
+    /// <summary>An entry of the panel's level menu, by its text.</summary>
+    public static ToolStripMenuItem Level(Control panel, string text)
+    {
+      return LevelMenu(panel).DropDownItems.OfType<ToolStripMenuItem>().Single(i => i.Text == text);
+    }
+
+    /// <summary>The level menu of the panel.</summary>
+    public static ToolStripDropDownButton LevelMenu(Control panel)
+    {
+      return Descendants(panel).OfType<ToolStrip>().Single().Items.OfType<ToolStripDropDownButton>().Single();
     }
 
     /// <summary>Answers the next dialog of the type to open, while the test waits on it.</summary>
@@ -144,7 +154,13 @@ namespace PELDEBEX.Client.Tests
       timer.Start();
     }
 
-    private static IEnumerable<Control> Descendants(Control control)
+    /// <summary>Gives the dialog the answer, as a click on that button does.</summary>
+    public static void Press(Form dialog, DialogResult answer)
+    {
+      Descendants(dialog).OfType<Button>().Single(b => b.DialogResult == answer).PerformClick();
+    }
+
+    public static IEnumerable<Control> Descendants(Control control)
     {
       return control.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
     }

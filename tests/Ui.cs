@@ -2,7 +2,9 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Drawing;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Forms;
@@ -119,6 +121,19 @@ namespace PELDEBEX.Client.Tests
       foreach (string name in names)
         Row(panel, name).Selected = true;
       Application.DoEvents();
+    }
+
+    /// <summary>Drags the data over the row of that name (below the rows for null) and drops it there.</summary>
+    public static DragDropEffects Drop(Control panel, object data, string name)
+    {
+      DataGridView grid = Grid(panel);
+      Rectangle cell = name == null ? new Rectangle(0, grid.Height - 4, 8, 2)
+                                    : grid.GetCellDisplayRectangle(grid.Columns["Name"].Index, Row(panel, name).Index, false);
+      Point point = grid.PointToScreen(new Point(cell.X + cell.Width / 2, cell.Y + cell.Height / 2));
+      var drag = new DragEventArgs(new DataObject(data), 0, point.X, point.Y, DragDropEffects.All, DragDropEffects.None);
+      foreach (string step in new[] { "OnDragOver", "OnDragDrop" })
+        typeof(Control).GetMethod(step, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(grid, new object[] { drag });
+      return drag.Effect;
     }
 
     /// <summary>A toolbar command of the panel, by its text.</summary>

@@ -47,8 +47,6 @@ namespace DevExpress.XtraBars
       get { return visibility; }
       set { visibility = value; Link.Visible = value == BarItemVisibility.Always; }
     }
-
-    public void PerformClick() { Link.PerformClick(); }
   }
 
   public class BarButtonItem : BarItem

@@ -26,6 +26,7 @@ namespace PELDEBEX.ServerCluster.Common
     public static readonly DateTime SqlMinimumDateTime = new DateTime(1753, 1, 1);
   }
 
+  [Serializable]
   public class EntityBase
   {
     public EntityBase(EntityType entityType, Guid id)
@@ -38,6 +39,7 @@ namespace PELDEBEX.ServerCluster.Common
     public Guid Id { get; private set; }
   }
 
+  [Serializable]
   public abstract class ObjectBase<T> where T : ObjectBase<T>
   {
     [XmlAttribute] public Guid Id { get; set; }

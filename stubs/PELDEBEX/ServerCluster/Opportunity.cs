@@ -22,6 +22,7 @@ namespace PELDEBEX.ServerCluster.Opportunity
     [XmlAttribute] public bool IsCompletedLost { get; set; }
   }
 
+  [Serializable]
   public class Opportunity : ObjectBase<Opportunity>
   {
     public Opportunity()

@@ -2,6 +2,7 @@
 // items of drag items and link actions.
 namespace PELDEBEX.ServerCluster.Task
 {
+  [System.Serializable]
   public class Task : Common.ObjectBase<Task>
   {
   }

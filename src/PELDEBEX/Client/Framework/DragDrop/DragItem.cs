@@ -3,6 +3,7 @@ using System;
 namespace PELDEBEX.Client.Framework.DragDrop
 {
   /// <summary>Items dragged or copied out of a module, as the data of a drag or the clipboard.</summary>
+  [Serializable]
   public abstract class DragItem
   {
     protected DragItem(string module, Array items)

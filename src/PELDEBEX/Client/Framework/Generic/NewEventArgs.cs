@@ -4,6 +4,7 @@ using PELDEBEX.ServerCluster.Common;
 namespace PELDEBEX.Client.Framework.Generic
 {
   /// <summary>An item as a list row and as an item event: the item, and the user the event is from.</summary>
+  [Serializable]
   public class NewEventArgs<T> : EventArgs, IOwnerItem where T : ObjectBase<T>
   {
     public NewEventArgs(T item, Guid userId, bool removed = false)

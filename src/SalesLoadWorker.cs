@@ -15,8 +15,8 @@ using PELDEBEX.ServerCluster.Opportunity;
 namespace PELDEBEX.Client.Opportunity.ListPanel
 {
     /// <summary>
-    /// Query worker for the opportunity list panel. It loads the opportunities of Entity, leaving
-    /// out those in a won or lost state.
+    /// Query worker for the sales list panel. It loads the opportunities of Entity that are in a won
+    /// or lost state.
     /// </summary>
     public class SalesLoadWorker : QueryWorker<global::PELDEBEX.ServerCluster.Opportunity.Opportunity>
     {
@@ -39,8 +39,8 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
 
         protected override IList<NewEventArgs<global::PELDEBEX.ServerCluster.Opportunity.Opportunity>> LoadDB(DateTime fromTimestamp)
         {
-            // Property ids whose opportunities are excluded. Each entry is added only when a
-            // matching property exists, so the list may end up empty.
+            // Property ids of the won and lost stages, whose opportunities are read. Each entry is
+            // added only when a matching property exists, so the list may end up empty.
             List<Guid> ids = new List<Guid>();
 
             OpportunityProperty property = ServerProvider.Server.OpportunityPropertyDB.LoadAll().Values.FirstOrDefault(x => x.IsCompletedWon);

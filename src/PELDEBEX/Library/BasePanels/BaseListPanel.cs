@@ -40,7 +40,7 @@ namespace PELDEBEX.Library.BasePanels
 
     private readonly int m_iconIndex;
     private readonly ToolStrip m_bar = new ToolStrip { ImageList = ControlIconList.ImageList };
-    private readonly TextBox m_preview = new TextBox { Dock = DockStyle.Bottom, Multiline = true, ReadOnly = true, Height = 110, Visible = false };
+    private readonly TextBox m_preview = new TextBox { Dock = DockStyle.Bottom, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Height = 110, Visible = false };
 
     protected BaseListPanel(IBaseDB<T> database, int iconIndex, string viewModule, string logModule,
                             string listModule, string previewModule = null)

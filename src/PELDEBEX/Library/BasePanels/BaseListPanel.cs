@@ -31,26 +31,20 @@ namespace PELDEBEX.Library.BasePanels
   public abstract class BaseListPanel<T> : UserControl, ITreeListHost<NewEventArgs<T>> where T : ObjectBase<T>
   {
     protected readonly BaseTreeList<T> m_lvwList = new BaseTreeList<T> { Dock = DockStyle.Fill };
-    protected readonly IBaseDB<T> m_database;
     protected readonly string m_viewModule;
-    protected readonly string m_logModule;
-    protected readonly string m_listModule;
-    protected readonly string m_previewModule;
     protected MultiEntityArgs m_lastRequest;
 
     private readonly int m_iconIndex;
     private readonly ToolStrip m_bar = new ToolStrip { ImageList = ControlIconList.ImageList };
     private readonly TextBox m_preview = new TextBox { Dock = DockStyle.Bottom, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Height = 110, Visible = false };
 
+    /// <param name="viewModule">The module that opens the items; the log, list and preview modules
+    /// name the other screens of the items, which are not part of this program.</param>
     protected BaseListPanel(IBaseDB<T> database, int iconIndex, string viewModule, string logModule,
                             string listModule, string previewModule = null)
     {
-      m_database = database;
       m_iconIndex = iconIndex;
       m_viewModule = viewModule;
-      m_logModule = logModule;
-      m_listModule = listModule;
-      m_previewModule = previewModule;
     }
 
     protected abstract ItemType ItemType { get; }

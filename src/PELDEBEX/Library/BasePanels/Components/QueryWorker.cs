@@ -14,12 +14,7 @@ namespace PELDEBEX.Library.BasePanels.Components
     protected QueryWorker(ITreeListHost<NewEventArgs<T>> host, IBaseDB<T> database, ItemType itemType)
       : base(host)
     {
-      Database = database;
-      ItemType = itemType;
     }
-
-    protected IBaseDB<T> Database { get; private set; }
-    protected ItemType ItemType { get; private set; }
 
     /// <summary>The items changed at or after fromTimestamp.</summary>
     protected abstract IList<NewEventArgs<T>> LoadDB(DateTime fromTimestamp);

@@ -776,11 +776,11 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
     #region Recieve
 
     /// <summary>
-    /// The receive check always returns None, so it never reports a drop effect itself.
+    /// The receive check reports every registered drop as a link.
     /// </summary>
     private DragDropEffects RecItem(object sender, IDragParam args)
     {
-      return DragDropEffects.None;
+      return DragDropEffects.Link;
     }
 
     private void OnNewEmail(object sender, IDragParam param)

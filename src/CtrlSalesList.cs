@@ -428,7 +428,7 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
             };
             RepositoryItemPictureEdit imageEdit = repositoryItemImageEdit;
             this.m_lvwList.Columns[columnName].ColumnEdit = imageEdit;
-            this.m_lvwList.Columns[columnName].Caption = "ImageCaption";
+            this.m_lvwList.Columns[columnName].Caption = LanguageService.GetString("ImageCaption");
             this.m_lvwList.Columns[columnName].Width = 20;
             this.m_lvwList.Columns[columnName].OptionsColumn.AllowEdit = false;
             this.m_lvwList.Columns[columnName].OptionsColumn.AllowFocus = false;

@@ -90,6 +90,8 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
                 "Opportunity.Module.ListPanel")
         {
             InitializeComponent();
+            m_properties = ServerProvider.Server.OpportunityPropertyDB.LoadAll();
+            m_currencies = ServerProvider.Server.CurrencyDB.LoadAll();
             InitControls();
             RegisterHandlers();
             InitEvents();
@@ -265,9 +267,8 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
 
             foreach (var link in list)
             {
-                // Assumes OnLoad has already run, so m_lastRequest is set and has at least one
-                // entity; an item created before the first load would fail here.
-                if (link.LeftId == m_lastRequest.Entities[0].Id && link.LeftType == m_lastRequest.Entities[0].EntityType)
+                // A stored request with no entities matches no link.
+                if (m_lastRequest.Entities.Length > 0 && link.LeftId == m_lastRequest.Entities[0].Id && link.LeftType == m_lastRequest.Entities[0].EntityType)
                     isCorrectParent = true;
                 
             }
@@ -644,11 +645,11 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
         }
 
         /// <summary>
-        /// This returns None for every drop type.
+        /// Every registered drop type is linked to the opportunity it is dropped on.
         /// </summary>
         private DragDropEffects DropEffect(object obj, IDragParam param)
         {
-            return DragDropEffects.None;
+            return DragDropEffects.Link;
         }
 
         private void DropEmail(object data, IDragParam param)

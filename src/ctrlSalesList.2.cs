@@ -52,6 +52,8 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
             : base(ServerProvider.Server.OpportunityDB, ControlIconList.Sales, "Opportunity.Editor.Modules.OpportunityEditor", "Opportunity.Module.SalesLogPanel", "Lead.Module.ListPanel")
         {
             InitializeComponent();
+            m_properties = ServerProvider.Server.OpportunityPropertyDB.LoadAll();
+            m_currencies = ServerProvider.Server.CurrencyDB.LoadAll();
             InitControls();
             RegisterHandlers();
             InitEvents();
@@ -105,8 +107,9 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
             foreach (PELDEBEX.ServerCluster.Common.ItemRelation relation in relationship)
             {
                 // Only the first entity of the last request is compared, so a sale counts only
-                // when it is linked to that entity with the same id and entity type.
-                if (relation.LeftId == this.m_lastRequest.Entities[0].Id && relation.LeftType == this.m_lastRequest.Entities[0].EntityType)
+                // when it is linked to that entity with the same id and entity type; a request
+                // with no entities matches none.
+                if (this.m_lastRequest.Entities.Length > 0 && relation.LeftId == this.m_lastRequest.Entities[0].Id && relation.LeftType == this.m_lastRequest.Entities[0].EntityType)
                     relationMatched = true;
             }
 
@@ -298,7 +301,7 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
                         IList<PELDEBEX.ServerCluster.Common.ItemRelation> relationShip = ServerProvider.Server.ItemRelationDB.ListAll(PELDEBEX.ServerCluster.Common.ItemType.Lead, log.Item.ItemId);
                         foreach (PELDEBEX.ServerCluster.Common.ItemRelation relation in relationShip)
                         {
-                            if (m_lastRequest.Entities[0].Id == relation.LeftId &&
+                            if (m_lastRequest.Entities.Length > 0 && m_lastRequest.Entities[0].Id == relation.LeftId &&
                                 m_lastRequest.Entities[0].EntityType == relation.LeftType)
                             {
                                 needRefresh = true;

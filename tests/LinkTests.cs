@@ -12,6 +12,7 @@ using PELDEBEX.Client.Framework.Note.Action.DragItems;
 using PELDEBEX.Client.Framework.Note.Action.EventArgs;
 using PELDEBEX.Client.Framework.Opportunity.Action.EventArgs;
 using PELDEBEX.Client.Language;
+using PELDEBEX.Client.Opportunity.ListPanel;
 using PELDEBEX.Library.FormLibrary;
 using PELDEBEX.ServerCluster.Common;
 using Task = PELDEBEX.ServerCluster.Task.Task;
@@ -86,6 +87,26 @@ namespace PELDEBEX.Client.Tests
         Ui.Drop(form.OpportunityList, new EmailDragItem("Email.Module", new[] { email }), "Acme website");
         Assert.Equal(LanguageService.GetString("Common.Error"), caption);
         Assert.Empty(ServerProvider.Server.ItemRelationDB.ListAll(ItemType.Email, email.ItemId));
+      });
+    }
+
+    [Fact]
+    public void TheOtherVersionsPanelLinksAnEmailDroppedOnARow()
+    {
+      Ui.Run(form =>
+      {
+        Ui.Choose(form, "Acme Corp");
+        using (var window = new Form { Width = 1200, Height = 400 })
+        {
+          var panel = new ctrlOpportunityList { Dock = DockStyle.Fill };
+          window.Controls.Add(panel);
+          window.Show();
+          Actions.PerformAction("Opportunity.Module.ListPanel", "Opportunity.ListPanel.SupportedKeys.LoadOpp", form, form.Tree.SelectedNode.Tag as EventArgs);
+          Ui.Settle();
+          var email = new NewEmailEventArgs(Guid.NewGuid(), Ui.Alice);
+          Assert.Equal(DragDropEffects.Link, Ui.Drop(panel, new EmailDragItem("Email.Module", new[] { email }), "Acme website"));
+          Assert.Equal(new[] { Ui.Id(806) }, LinkedTo(ItemType.Email, email.ItemId));
+        }
       });
     }
   }

@@ -3,7 +3,10 @@ using System.Linq;
 using PELDEBEX.Client.Access.Proxy;
 using PELDEBEX.Client.Framework;
 using PELDEBEX.Client.Framework.Default.EventArgs;
+using PELDEBEX.Client.Framework.Business;
 using PELDEBEX.Client.Framework.Generic;
+using PELDEBEX.Client.Framework.Main.BusinessPanel.EventArgs;
+using PELDEBEX.Client.Opportunity.ListPanel;
 using PELDEBEX.ServerCluster.Common;
 using Xunit;
 
@@ -91,6 +94,28 @@ namespace PELDEBEX.Client.Tests
 
         Assert.Contains("Acme ERP rollout", Ui.Names(form.SalesList));
         Assert.DoesNotContain("Acme ERP rollout", Ui.Names(form.OpportunityList));
+      });
+    }
+
+    [Fact]
+    public void TheOtherVersionsPanelsIgnoreItemEventsWhileTheirRequestNamesNoEntity()
+    {
+      Ui.Run(form =>
+      {
+        Ui.Choose(form, "Acme Corp");
+        var request = (MultiEntityArgs)form.Tree.SelectedNode.Tag;
+        var none = new MultiEntityArgs(new EntityItem[0], request.ParentEntity, request.ParentRelation);
+        using (var opportunities = new ctrlOpportunityList())
+        using (var sales = new ctrlSalesList())
+        {
+          Actions.PerformAction("Opportunity.Module.ListPanel", "Opportunity.ListPanel.SupportedKeys.LoadOpp", form, none);
+          Actions.PerformAction("Lead.Module.ListPanel", "Opportunity.ListPanel.SupportedKeys.LoadLead", form, none);
+          Tell(StandardKeys.Created, new NewEventArgs<Opportunity>(Save("Acme audit", 504, 201, EntityType.Company), Ui.Alice));
+          Tell(StandardKeys.Updated, new ItemUpdatedEventArgs<NewEventArgs<Opportunity>>(new[] { new NewEventArgs<Opportunity>(Moved(801, 505), Ui.Alice) }));
+
+          Assert.Empty(Ui.Names(opportunities));
+          Assert.Empty(Ui.Names(sales));
+        }
       });
     }
   }

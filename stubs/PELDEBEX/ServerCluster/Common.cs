@@ -16,7 +16,8 @@ namespace PELDEBEX.ServerCluster.Common
     In, Company_Contact = In
   }
 
-  public enum ItemType { Opportunity, Sales, Lead, Task, Email, Calendar, Note }
+  /// <summary>The kinds of linked items. An opportunity's links are the same under the name Lead.</summary>
+  public enum ItemType { Opportunity, Sales, Task, Email, Calendar, Note, Lead = Opportunity }
 
   [Flags]
   public enum AccessRight { None = 0, Read = 1, Modify = 2, Remove = 4 }

@@ -37,14 +37,13 @@ namespace PELDEBEX.Client.DragDrop
       s_drops[control].Add(new SupportedDrop { Type = type, Priority = priority, Name = name, PluralName = pluralName, Effect = effect, Drop = drop });
     }
 
-    /// <summary>What dropping the data would do: the registered check's effect, or Link where it reports none.</summary>
+    /// <summary>What dropping the data would do: the registered check's effect.</summary>
     public static DragDropEffects GetDropEffect(Control control, IDragParam param, IDataObject data)
     {
       SupportedDrop drop = Find(control, data);
       if (drop == null)
         return DragDropEffects.None;
-      DragDropEffects effect = drop.Effect(data.GetData(drop.Type), param);
-      return effect == DragDropEffects.None ? DragDropEffects.Link : effect;
+      return drop.Effect(data.GetData(drop.Type), param);
     }
 
     /// <summary>

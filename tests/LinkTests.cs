@@ -20,7 +20,7 @@ using Xunit;
 
 namespace PELDEBEX.Client.Tests
 {
-  /// <summary>J7 and J8: copy and paste, and items linked to an opportunity by a drop, a paste or an action.</summary>
+  /// <summary>Copy and paste, and items linked to an opportunity by a drop, a paste or an action.</summary>
   public class LinkTests
   {
     private static Guid[] LinkedTo(ItemType type, Guid itemId)

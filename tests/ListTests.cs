@@ -6,7 +6,7 @@ using Xunit;
 
 namespace PELDEBEX.Client.Tests
 {
-  /// <summary>J1 and J2: choosing an entity lists its open opportunities and its won and lost sales.</summary>
+  /// <summary>Choosing an entity lists its open opportunities and its won and lost sales.</summary>
   public class ListTests
   {
     [Fact]

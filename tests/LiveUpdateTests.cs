@@ -14,7 +14,7 @@ namespace PELDEBEX.Client.Tests
 {
   using Opportunity = ServerCluster.Opportunity.Opportunity;
 
-  /// <summary>J9: item events, performed as the editor module performs them, reach both lists.</summary>
+  /// <summary>Item events, performed as the editor module performs them, reach both lists.</summary>
   public class LiveUpdateTests
   {
     private static readonly object Editor = new object();

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace PELDEBEX.Client.Tests
 {
-  /// <summary>J3 to J6: the level menus, the preview, Remove and Assign on the panels' toolbars.</summary>
+  /// <summary>The level menus, the preview, Remove and Assign on the panels' toolbars.</summary>
   public class ToolbarTests
   {
     [Fact]

@@ -141,22 +141,19 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
         {
             // Only Self and AllUsers change the menu; any other level leaves the check marks and
             // caption as they were.
-            checked
+            if (level == EntityLevel.Self)
             {
-                if (level == EntityLevel.Self)
-                {
-                    this.GetSelfLevelItem().Checked = true;
-                    this.GetAllUsersLevelItem().Checked = false;
-                    this.GetLevelSubItem().Caption = this.GetSelfLevelItem().Caption;
-                    this.GetLevelSubItem().ImageIndex = this.GetSelfLevelItem().ImageIndex;
-                }
-                else if (level == EntityLevel.AllUsers)
-                {
-                    this.GetSelfLevelItem().Checked = false;
-                    this.GetAllUsersLevelItem().Checked = true;
-                    this.GetLevelSubItem().Caption = this.GetAllUsersLevelItem().Caption;
-                    this.GetLevelSubItem().ImageIndex = this.GetAllUsersLevelItem().ImageIndex;
-                }
+                this.GetSelfLevelItem().Checked = true;
+                this.GetAllUsersLevelItem().Checked = false;
+                this.GetLevelSubItem().Caption = this.GetSelfLevelItem().Caption;
+                this.GetLevelSubItem().ImageIndex = this.GetSelfLevelItem().ImageIndex;
+            }
+            else if (level == EntityLevel.AllUsers)
+            {
+                this.GetSelfLevelItem().Checked = false;
+                this.GetAllUsersLevelItem().Checked = true;
+                this.GetLevelSubItem().Caption = this.GetAllUsersLevelItem().Caption;
+                this.GetLevelSubItem().ImageIndex = this.GetAllUsersLevelItem().ImageIndex;
             }
         }
 
@@ -213,12 +210,12 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
             if (log.UserId != Global.Global.LoginUserId) return null;
 
             bool isShow = false;
-            var dbRelationType = ServerProvider.Server.ItemRelationDB.ListAll(ItemType.Opportunity, log.Item.Id);
-            foreach (var  db in dbRelationType)
+            var relations = ServerProvider.Server.ItemRelationDB.ListAll(ItemType.Opportunity, log.Item.Id);
+            foreach (var relation in relations)
             {
                 // The item is shown only if one of its relations points at the first selected
                 // entity, matched on both id and entity type; only Entities[0] is checked.
-                if (db.LeftId == m_lastRequest.Entities[0].Id && db.LeftType == m_lastRequest.Entities[0].EntityType) isShow = true;
+                if (relation.LeftId == m_lastRequest.Entities[0].Id && relation.LeftType == m_lastRequest.Entities[0].EntityType) isShow = true;
             } 
             if (!isShow) return null;
 
@@ -301,25 +298,22 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
                                    MessageBoxIcon.Exclamation, 
                                    MessageBoxDefaultButton.Button2) == DialogResult.Yes)
             {
-                checked
+                foreach (var log in this.Selection)
                 {
-                    foreach (var log in this.Selection)
+                    // Only the link to the current entity is deleted first, so the count below
+                    // shows whether any other panel still links the item.
+                    ServerProvider.Server.ItemRelationDB.Delete(this.m_lastRequest.Entities[0].Entity.EntityType, this.m_lastRequest.Entities[0].Entity.Id, ItemType.Opportunity, log.ItemId); // Remove Relation
+                    var relations = ServerProvider.Server.ItemRelationDB.ListAll(ItemType.Opportunity, log.Item.Id); // Find other list panel link
+                    // The item itself is deleted only when it has no relations left; while
+                    // other links exist it only disappears from this list.
+                    if (relations.Count == 0) // if no relation is left then remove
                     {
-                        // Only the link to the current entity is deleted first, so the count below
-                        // shows whether any other panel still links the item.
-                        ServerProvider.Server.ItemRelationDB.Delete(this.m_lastRequest.Entities[0].Entity.EntityType, this.m_lastRequest.Entities[0].Entity.Id, ItemType.Opportunity, log.ItemId); // Remove Relation
-                        var itemRelationType = ServerProvider.Server.ItemRelationDB.ListAll(ItemType.Opportunity, log.Item.Id); // Find other list panel link
-                        // The item itself is deleted only when it has no relations left; while
-                        // other links exist it only disappears from this list.
-                        if (itemRelationType.Count == 0) // if no any relation type then remove
-                        {
-                            var requestInfo = new NewEventArgs<ServerCluster.Opportunity.Opportunity>(log.Item, log.Item.OwnerId, true);
-                            // Listeners are told of the removal before the server record is marked
-                            // as removed and deleted.
-                            Actions.PerformAction<ServerCluster.Opportunity.Opportunity, StandardKeys>(ActionModule.Business, StandardKeys.Remove, this, requestInfo);
-                            this.Server.OpportunityDB.MarkAsRemoved(log.Item.Id);
-                            this.Server.OpportunityDB.Delete(log.Item.Id);
-                        }
+                        var removedArgs = new NewEventArgs<ServerCluster.Opportunity.Opportunity>(log.Item, log.Item.OwnerId, true);
+                        // Listeners are told of the removal before the server record is marked
+                        // as removed and deleted.
+                        Actions.PerformAction<ServerCluster.Opportunity.Opportunity, StandardKeys>(ActionModule.Business, StandardKeys.Remove, this, removedArgs);
+                        this.Server.OpportunityDB.MarkAsRemoved(log.Item.Id);
+                        this.Server.OpportunityDB.Delete(log.Item.Id);
                     }
                 }
 
@@ -361,38 +355,35 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
             if (e.GetType() != typeof(ItemUpdatedEventArgs<NewEventArgs<ServerCluster.Opportunity.Opportunity>>)) return null;
             var updatedArgs = (ItemUpdatedEventArgs<NewEventArgs<ServerCluster.Opportunity.Opportunity>>)e;
             
-            bool exsit = false;
-            checked
+            bool needRefresh = false;
+            for (int i = 0; i < updatedArgs.Args.Count; i++)
             {
-                for (int i = 0; i < updatedArgs.Args.Count; i++)
-                {
-                    var newEventArgs = updatedArgs.Args[i];
-                    // Args whose stage is missing from the property table, or is neither won nor
-                    // lost, are skipped, so only completed items can trigger a refresh.
-                    if (ServerProvider.Server.OpportunityPropertyDB.LoadAll()[newEventArgs.Item.StageId] == null || (!ServerProvider.Server.OpportunityPropertyDB.LoadAll()[newEventArgs.Item.StageId].IsCompletedWon && !ServerProvider.Server.OpportunityPropertyDB.LoadAll()[newEventArgs.Item.StageId].IsCompletedLost)) continue;
+                var newEventArgs = updatedArgs.Args[i];
+                // Args whose stage is missing from the property table, or is neither won nor
+                // lost, are skipped, so only completed items can trigger a refresh.
+                if (ServerProvider.Server.OpportunityPropertyDB.LoadAll()[newEventArgs.Item.StageId] == null || (!ServerProvider.Server.OpportunityPropertyDB.LoadAll()[newEventArgs.Item.StageId].IsCompletedWon && !ServerProvider.Server.OpportunityPropertyDB.LoadAll()[newEventArgs.Item.StageId].IsCompletedLost)) continue;
 
-                    var listpanelNewEventArgs = m_lvwList.FindArgs(newEventArgs.UID); // if is shown in listpanel findArgs return value is newEventArgs or return null
-                    if (listpanelNewEventArgs == null) // check is this newEventArgs is exist in listpanel
+                var listpanelNewEventArgs = m_lvwList.FindArgs(newEventArgs.UID); // if is shown in listpanel findArgs return value is newEventArgs or return null
+                if (listpanelNewEventArgs == null) // check is this newEventArgs is exist in listpanel
+                {
+                    var relations = ServerProvider.Server.ItemRelationDB.ListAll(ItemType.Opportunity, newEventArgs.Item.ItemId);
+                    foreach (var relation in relations)
                     {
-                        var dbRelationType = ServerProvider.Server.ItemRelationDB.ListAll(ItemType.Opportunity, newEventArgs.Item.ItemId);
-                        foreach (var  db in dbRelationType)
+                        if (m_lastRequest.Entities[0].Id == relation.LeftId && m_lastRequest.Entities[0].EntityType == relation.LeftType)
                         {
-                            if (m_lastRequest.Entities[0].Id == db.LeftId && m_lastRequest.Entities[0].EntityType == db.LeftType)
-                            {
-                                // Stop at the first relation that matches; one match is enough to
-                                // force a refresh, so later args need no relation lookup once this
-                                // flag is set.
-                                exsit = true;
-                                break;
-                            }
+                            // Stop at the first relation that matches; one match is enough to
+                            // force a refresh, so later args need no relation lookup once this
+                            // flag is set.
+                            needRefresh = true;
+                            break;
                         }
                     }
                 }
-
-                // A single RefreshData after the loop reloads the whole list once, however many
-                // updated args matched, instead of adding rows one by one.
-                if(exsit) RefreshData();
             }
+
+            // A single RefreshData after the loop reloads the whole list once, however many
+            // updated args matched, instead of adding rows one by one.
+            if(needRefresh) RefreshData();
             return null;
         }
 
@@ -426,8 +417,7 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
                 SizeMode = PictureSizeMode.Clip,
                 Name = "picture" + columnName
             };
-            RepositoryItemPictureEdit imageEdit = repositoryItemImageEdit;
-            this.m_lvwList.Columns[columnName].ColumnEdit = imageEdit;
+            this.m_lvwList.Columns[columnName].ColumnEdit = repositoryItemImageEdit;
             this.m_lvwList.Columns[columnName].Caption = LanguageService.GetString("ImageCaption");
             this.m_lvwList.Columns[columnName].Width = 20;
             this.m_lvwList.Columns[columnName].OptionsColumn.AllowEdit = false;
@@ -470,12 +460,12 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
 
         public override bool GetDataRow(NewEventArgs<PELDEBEX.ServerCluster.Opportunity.Opportunity> log, DataRow row)
         {
-            row["UID"] = (object) log.UID;
-            row["ParentID"] = (object) log.ParentID;
-            row["ImageIndex"] = (object) log.ImageIndex;
-            row["Image"] = (object) ControlIconList.ImageList.Images[ControlIconList.Sales];
-            row["Name"] = (object) log.Item.Name;
-            row["CreatedOn"] = (object) log.Item.CreatedOn.ToLocalTime();
+            row["UID"] = log.UID;
+            row["ParentID"] = log.ParentID;
+            row["ImageIndex"] = log.ImageIndex;
+            row["Image"] = ControlIconList.ImageList.Images[ControlIconList.Sales];
+            row["Name"] = log.Item.Name;
+            row["CreatedOn"] = log.Item.CreatedOn.ToLocalTime();
 
             // Dates at or below the SQL minimum mean no date was set, and the cell is left empty.
             if (log.Item.ExpiryDate > Constants.SqlMinimumDateTime)
@@ -505,28 +495,27 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
             }
             if (opportunityProperty != null)
             {
-                string StageName = opportunityProperty.Name;
-                row["StageName"] = (StageName);
+                row["StageName"] = opportunityProperty.Name;
             }
 
-            var opportunityProperty2 = opportunityProperties.Values.FirstOrDefault(t => t.Id == log.Item.TypeId);
-            if (opportunityProperty2 == null)
+            var typeProperty = opportunityProperties.Values.FirstOrDefault(t => t.Id == log.Item.TypeId);
+            if (typeProperty == null)
             {
                 this.opportunityProperties = ServerProvider.Server.OpportunityPropertyDB.LoadAll();
-                opportunityProperty2 = this.opportunityProperties.Values.FirstOrDefault(t => t.Id == log.Item.TypeId);
+                typeProperty = this.opportunityProperties.Values.FirstOrDefault(t => t.Id == log.Item.TypeId);
             }
-            if (opportunityProperty2 != null) row["TypeName"] = opportunityProperty2.Name;
+            if (typeProperty != null) row["TypeName"] = typeProperty.Name;
 
             var user = UserDB.UserFromUserId(log.Item.OwnerId);
-            row["Owner"] = (object) (user == null ? "" : user.Name);
+            row["Owner"] = user == null ? "" : user.Name;
 
             // Assignees and links that no longer resolve to an entity are dropped; links are
             // sorted by name and both lists are joined with "; ".
             string[] assignedTo = log.Item.AssignedTo.Select(e => CommonDB.GetEntityItem(new PELDEBEX.ServerCluster.Common.EntityBase(PELDEBEX.ServerCluster.Common.EntityType.User, e))).Where(e => e != null).Select(e => e.Name).ToArray();
-            row["AssignedTo"] = (object) string.Join("; ", assignedTo);
+            row["AssignedTo"] = string.Join("; ", assignedTo);
 
             var relationArray = log.Item.LinkedTo.Select(e => CommonDB.GetEntityItem(new PELDEBEX.ServerCluster.Common.EntityBase(e.EntityType, e.Id))).Where(e => e != null).Select(e => e.Name).OrderBy(name => name).ToArray();
-            row["LinkedTo"] = (object) string.Join("; ", relationArray);
+            row["LinkedTo"] = string.Join("; ", relationArray);
             return true;
         }
 
@@ -552,7 +541,7 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
             // The load worker is made once and reused for every load of this panel.
             if (this.loadWorker == null)
                 this.loadWorker = new PELDEBEX.Client.Opportunity.ListPanel.SalesLoadWorker(this);
-            return (PELDEBEX.Library.BasePanels.LoadWorker<PELDEBEX.ServerCluster.Opportunity.Opportunity>)this.loadWorker;
+            return this.loadWorker;
         }
         private SalesLoadWorker loadWorker;
 

@@ -59,26 +59,24 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
                 Dictionary<Guid, global::PELDEBEX.ServerCluster.Opportunity.Opportunity> map = new Dictionary<Guid, global::PELDEBEX.ServerCluster.Opportunity.Opportunity>();
                 foreach (global::PELDEBEX.ServerCluster.Opportunity.Opportunity item in items)
                 {
-                    global::PELDEBEX.ServerCluster.Opportunity.Opportunity i = item;
-                    if (!map.ContainsKey(i.Id))
+                    if (!map.ContainsKey(item.Id))
                     {
-                        map.Add(i.Id, i);
-                        retVal.Add(GetArgs(i));
+                        map.Add(item.Id, item);
+                        retVal.Add(GetArgs(item));
                     }
                 }
                 // Contact results are merged after the company's own results, so for a duplicate
                 // id the company's copy is the one kept.
                 foreach (global::PELDEBEX.ServerCluster.Opportunity.Opportunity item in GetContactsItems(Entity, fromTimestamp, ids))
                 {
-                    global::PELDEBEX.ServerCluster.Opportunity.Opportunity i = item;
                     // A failure while adding a single contact opportunity skips only that entry.
                     // The rest of the merge goes on.
                     try
                     {
-                        if (!map.ContainsKey(i.Id))
+                        if (!map.ContainsKey(item.Id))
                         {
-                            map.Add(i.Id, i);
-                            retVal.Add(GetArgs(i));
+                            map.Add(item.Id, item);
+                            retVal.Add(GetArgs(item));
                         }
                     }
                     catch
@@ -107,15 +105,15 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
                 List<global::PELDEBEX.ServerCluster.Opportunity.Opportunity> list = new List<global::PELDEBEX.ServerCluster.Opportunity.Opportunity>();
                 foreach (var contactId in contactIds)
                 {
-                    PELDEBEX.ServerCluster.Common.EntityBase c = new PELDEBEX.ServerCluster.Common.EntityBase(PELDEBEX.ServerCluster.Common.EntityType.Contact, contactId);
-                    ContactItem contact = (ContactItem)Shared.CommonDB.GetEntityItem(c);
+                    PELDEBEX.ServerCluster.Common.EntityBase contactEntity = new PELDEBEX.ServerCluster.Common.EntityBase(PELDEBEX.ServerCluster.Common.EntityType.Contact, contactId);
+                    ContactItem contact = (ContactItem)Shared.CommonDB.GetEntityItem(contactEntity);
                     // Contacts whose entity item cannot be loaded are skipped.
                     if (contact == null) continue;
 
-                    // Each contact is read without a parent, using the same exclusion ids and
+                    // Each contact is read without a parent, using the same stage ids and
                     // timestamp as the company read. A copy of the ids is passed on every call.
-                    IList<global::PELDEBEX.ServerCluster.Opportunity.Opportunity> l = ServerProvider.Server.OpportunityDB.ReadAll(null, new List<Guid>(), new List<Guid>(ids), new List<Guid>(), c, null, fromTimestamp);
-                    list.AddRange(l);
+                    IList<global::PELDEBEX.ServerCluster.Opportunity.Opportunity> contactItems = ServerProvider.Server.OpportunityDB.ReadAll(null, new List<Guid>(), new List<Guid>(ids), new List<Guid>(), contactEntity, null, fromTimestamp);
+                    list.AddRange(contactItems);
                 }
                 return list.ToArray();
             }

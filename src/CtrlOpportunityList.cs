@@ -49,8 +49,8 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
   [Module("Opportunity.Module.ListPanel")]
   public class CtrlOpportunityList : BaseListPanel<ServerCluster.Opportunity.Opportunity>
   {
-    private IDictionary<Guid, OpportunityProperty> opportunityTypes;
-    private IDictionary<Guid, Currency> currencyTyped;
+    private IDictionary<Guid, OpportunityProperty> opportunityProperties;
+    private IDictionary<Guid, Currency> currencies;
 
     #region Variables
 
@@ -82,14 +82,14 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
              "Opportunity.Editor.Modules.OpportunityEditor", "Opportunity.Module.LogPanel",
              "Opportunity.Module.ListPanel", "Opportunity.Module.PreviewPanel")
     {
-      opportunityTypes = ServerProvider.Server.OpportunityPropertyDB.LoadAll();
-      currencyTyped = ServerProvider.Server.CurrencyDB.LoadAll();
+      opportunityProperties = ServerProvider.Server.OpportunityPropertyDB.LoadAll();
+      currencies = ServerProvider.Server.CurrencyDB.LoadAll();
       // The level menu shows once a contact is chosen.
       BarEntityLevel = AddBarItem(new BarSubItem { Visibility = BarItemVisibility.Never }, AccessRight.Read, null);
       BarAnyLevel = AddBarItem(new BarCheckItem { Caption = LanguageService.GetString("Opportunity.AnyLevel"), ImageIndex = ControlIconList.AnyLevel },
-                               AccessRight.Read, RegisterAnyLevelClicked, BarEntityLevel);
+                               AccessRight.Read, OnAnyLevelClicked, BarEntityLevel);
       BarAnyLevelOrNonSys = AddBarItem(new BarCheckItem { Caption = LanguageService.GetString("Opportunity.AnyLevelOrNonSys"), ImageIndex = ControlIconList.AnyLevelOrNonSys },
-                                       AccessRight.Read, RegisterAnyLevelOrNonSysClicked, BarEntityLevel);
+                                       AccessRight.Read, OnAnyLevelOrNonSysClicked, BarEntityLevel);
       PreviewButton = AddBarItem(new BarButtonItem(true) { Caption = LanguageService.GetString("Common.Preview"), Down = GetItemListConfig().ShowPreview },
                                  AccessRight.Read, (item, right) => OnPreviewClicked());
       RegisterHandlers();
@@ -182,12 +182,12 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
       }
     }
 
-    void RegisterAnyLevelClicked(BarItem item, AccessRight right)
+    void OnAnyLevelClicked(BarItem item, AccessRight right)
     {
       UpdateEntityLevel(EntityLevel.AnyLevel);
     }
 
-    void RegisterAnyLevelOrNonSysClicked(BarItem item, AccessRight right)
+    void OnAnyLevelOrNonSysClicked(BarItem item, AccessRight right)
     {
       UpdateEntityLevel(EntityLevel.AnyLevelOrNonSys);
     }
@@ -225,24 +225,24 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
     {
       base.RegisterHandlers();
 
-      AddSupportedAction("RefreshOpportunity", RegisterRefreshHandler, false);
-      AddSupportedAction("EmailLink", RegisterEmailLinkHandler, false);
-      AddSupportedAction("NoteLink",  RegisterNoteLinkHandler, false);
-      AddSupportedAction("CalendarLink", RegisterCalendarLinkHandler, false);
-      AddSupportedAction("TaskLink", RegisterTaskLinkHandler, false);
+      AddSupportedAction("RefreshOpportunity", RefreshHandler, false);
+      AddSupportedAction("EmailLink", EmailLinkHandler, false);
+      AddSupportedAction("NoteLink",  NoteLinkHandler, false);
+      AddSupportedAction("CalendarLink", CalendarLinkHandler, false);
+      AddSupportedAction("TaskLink", TaskLinkHandler, false);
     }
 
     #region Proxy Handler
 
-    private EventArgs RegisterEmailLinkHandler(string f, object o, EventArgs s)
+    private EventArgs EmailLinkHandler(string f, object o, EventArgs s)
     {
       var e = (LinkEventArgs<ServerCluster.Opportunity.Opportunity, NewEmailEventArgs>)s;
       try
       {
         // The link worker runs with the main form as owner; failures thrown while starting it are
         // logged and shown as a warning, and the handler always returns null.
-        var downLoadThreadOwner = new LinkWorker<ServerCluster.Opportunity.Opportunity, NewEmailEventArgs>(m_lvwList);
-        downLoadThreadOwner.Run(e, true, false, Global.Global.FrmMain);
+        var linkWorker = new LinkWorker<ServerCluster.Opportunity.Opportunity, NewEmailEventArgs>(m_lvwList);
+        linkWorker.Run(e, true, false, Global.Global.FrmMain);
       }
       catch (Exception ex)
       {
@@ -253,13 +253,13 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
       return null;
     }
 
-    private EventArgs RegisterCalendarLinkHandler(string f, object o, EventArgs s)
+    private EventArgs CalendarLinkHandler(string f, object o, EventArgs s)
     {
       var e = (LinkEventArgs<ServerCluster.Opportunity.Opportunity, NewCalendarEventArgs>)s;
       try
       {
-        var downLoadThreadOwner = new LinkWorker<ServerCluster.Opportunity.Opportunity, NewCalendarEventArgs>(m_lvwList);
-        downLoadThreadOwner.Run(e, true, false, Global.Global.FrmMain);
+        var linkWorker = new LinkWorker<ServerCluster.Opportunity.Opportunity, NewCalendarEventArgs>(m_lvwList);
+        linkWorker.Run(e, true, false, Global.Global.FrmMain);
       }
       catch (Exception ex)
       {
@@ -270,13 +270,13 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
       return null;
     }
 
-    private EventArgs RegisterNoteLinkHandler(string f, object o, EventArgs s)
+    private EventArgs NoteLinkHandler(string f, object o, EventArgs s)
     {
       var e = (LinkEventArgs<ServerCluster.Opportunity.Opportunity, NewNoteEventArgs>)s;
       try
       {
-        var downLoadThreadOwner = new LinkWorker<ServerCluster.Opportunity.Opportunity, NewNoteEventArgs>(m_lvwList);
-        downLoadThreadOwner.Run(e, true, false, Global.Global.FrmMain);
+        var linkWorker = new LinkWorker<ServerCluster.Opportunity.Opportunity, NewNoteEventArgs>(m_lvwList);
+        linkWorker.Run(e, true, false, Global.Global.FrmMain);
       }
       catch (Exception ex)
       {
@@ -287,13 +287,13 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
       return null;
     }
 
-    private EventArgs RegisterTaskLinkHandler(string f, object o, EventArgs s)
+    private EventArgs TaskLinkHandler(string f, object o, EventArgs s)
     {
       var e = (LinkEventArgs<ServerCluster.Opportunity.Opportunity, NewEventArgs<ServerCluster.Task.Task>>)s;
       try
       {
-        var downLoadThreadOwner = new LinkWorker<ServerCluster.Opportunity.Opportunity, NewEventArgs<ServerCluster.Task.Task>>(m_lvwList);
-        downLoadThreadOwner.Run(e, true, false, Global.Global.FrmMain);
+        var linkWorker = new LinkWorker<ServerCluster.Opportunity.Opportunity, NewEventArgs<ServerCluster.Task.Task>>(m_lvwList);
+        linkWorker.Run(e, true, false, Global.Global.FrmMain);
       }
       catch (Exception ex)
       {
@@ -415,7 +415,7 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
 
     #region Handlers
 
-    private EventArgs RegisterRefreshHandler(string key, object sender, EventArgs args)
+    private EventArgs RefreshHandler(string key, object sender, EventArgs args)
     {
       // The list and column captions are built lazily on the first refresh request rather than in
       // the constructor; initItems keeps this to once per panel.
@@ -631,11 +631,11 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
         row["ExpiryDate"] = log.Item.ExpiryDate.ToLocalTime();
       // Currencies are looked up in the cached dictionary; on a miss it is reloaded once from the
       // server, and an id still not found shows an empty currency name.
-      Currency currencyItem = currencyTyped.Values.FirstOrDefault(x => x.Id == log.Item.CurrencyId);
+      Currency currencyItem = currencies.Values.FirstOrDefault(x => x.Id == log.Item.CurrencyId);
       if (currencyItem == null) //if not exist, load database again
       {
-        currencyTyped = ServerProvider.Server.CurrencyDB.LoadAll();
-        currencyItem = currencyTyped.Values.FirstOrDefault(x => x.Id == log.Item.CurrencyId);
+        currencies = ServerProvider.Server.CurrencyDB.LoadAll();
+        currencyItem = currencies.Values.FirstOrDefault(x => x.Id == log.Item.CurrencyId);
       }
       var currencyName = currencyItem == null ? string.Empty : currencyItem.Name;
       row["SaleAmount"] = log.Item.SaleAmount;
@@ -643,11 +643,11 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
 
       // Stages and types share one property dictionary; a miss reloads it once, and an id still
       // missing leaves the cell empty.
-      OpportunityProperty stage = opportunityTypes.Values.FirstOrDefault(t => t.Id == log.Item.StageId);
+      OpportunityProperty stage = opportunityProperties.Values.FirstOrDefault(t => t.Id == log.Item.StageId);
       if (stage == null) //if not exist , load database again
       {
-        opportunityTypes = ServerProvider.Server.OpportunityPropertyDB.LoadAll();
-        stage = opportunityTypes.Values.FirstOrDefault(t => t.Id == log.Item.StageId);
+        opportunityProperties = ServerProvider.Server.OpportunityPropertyDB.LoadAll();
+        stage = opportunityProperties.Values.FirstOrDefault(t => t.Id == log.Item.StageId);
       }
       if (stage != null)
       {
@@ -656,11 +656,11 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
         row["Stage"] = stageName;
       }
 
-      OpportunityProperty type = opportunityTypes.Values.FirstOrDefault(t => t.Id == log.Item.TypeId);
+      OpportunityProperty type = opportunityProperties.Values.FirstOrDefault(t => t.Id == log.Item.TypeId);
       if (type == null) //if not exist , load database again
       {
-        opportunityTypes = ServerProvider.Server.OpportunityPropertyDB.LoadAll();
-        type = opportunityTypes.Values.FirstOrDefault(t => t.Id == log.Item.TypeId);
+        opportunityProperties = ServerProvider.Server.OpportunityPropertyDB.LoadAll();
+        type = opportunityProperties.Values.FirstOrDefault(t => t.Id == log.Item.TypeId);
       }
       if (type != null)
       {
@@ -773,7 +773,7 @@ namespace PELDEBEX.Client.Opportunity.ListPanel
       Facade.AddSupportedDrop(this, typeof(TaskDragItem), 10, "NoteLink", "NoteLink", RecItem, OnTaskLink);
     }
 
-    #region Recieve
+    #region Receive
 
     /// <summary>
     /// The receive check reports every registered drop as a link.

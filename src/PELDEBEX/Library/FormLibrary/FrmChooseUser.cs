@@ -19,7 +19,7 @@ namespace PELDEBEX.Library.FormLibrary
       Text = LanguageService.GetString("Common.ChooseUsers");
       StartPosition = FormStartPosition.CenterParent;
       MinimizeBox = MaximizeBox = ShowInTaskbar = false;
-      m_users.Items.AddRange(users.Select(user => (object)user.Item1).ToArray());
+      m_users.Items.AddRange(users.Select(user => user.Item1).ToArray());
       var ok = new Button { Text = DialogResult.OK.ToString(), DialogResult = DialogResult.OK };
       var cancel = new Button { Text = DialogResult.Cancel.ToString(), DialogResult = DialogResult.Cancel };
       var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, FlowDirection = FlowDirection.RightToLeft };
